@@ -18,6 +18,10 @@ albums = {}  # album id -> {"id", "name", "link", "count", "from"}
 ids = iter(range(100001, 10**9))
 
 
+def albums_of(uid):
+    return [a for a in albums.values() if a["from"]["id"] == uid]
+
+
 def make_album(uid, name):
     aid = str(next(ids))
     albums[aid] = {"id": aid, "name": name, "count": 0, "from": {"id": uid, "name": "User " + uid},
@@ -74,12 +78,12 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if path == ["me"]:
             return self.graph(200, {"id": uid, "name": "User " + uid})
         if path == ["me", "albums"] and self.command == "GET":
-            return self.graph(200, {"data": [a for a in albums.values() if a["from"]["id"] == uid]})
+            return self.graph(200, {"data": albums_of(uid)})
         if path == ["me", "albums"]:
             album = make_album(uid, fields.get("name", ""))
             return self.graph(200, {"id": album["id"], "link": album["link"]})
         if len(path) == 2 and path[1] == "photos" and self.command == "POST":
-            mine = [a for a in albums.values() if a["from"]["id"] == uid]
+            mine = albums_of(uid)
             if path[0] == "me":
                 album = mine[0] if mine else make_album(uid, "Photos")
             else:
