@@ -368,8 +368,9 @@ namespace edcPlugins
                     uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { false });
                 }
                 // When continueUpload has queued the next file, the next PostCompleted event
-                // reports it. In that case no final notice is sent here.
-                if(continueUpload())
+                // reports it. In that case no final notice is sent here. After an error no next
+                // file is sent.
+                if(e.Error == null && continueUpload())
                     return;
             }
             else
@@ -407,9 +408,8 @@ namespace edcPlugins
                     {
                         uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { fromWhere });
                     }
+                    return true;
                 }
-
-                return true;
             }
             return false;
         }

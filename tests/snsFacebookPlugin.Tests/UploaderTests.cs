@@ -248,9 +248,16 @@ namespace snsFacebookPlugin.Tests
         [Fact]
         public void AFileThatCannotBeReadIsReportedAndNotSent()
         {
-            Init(m_plugin, new[] { Path.Combine(m_sDir, "missing.png") });
-            Assert.False(m_plugin.StartUpload());
+            string sMissing = Path.Combine(m_sDir, "missing.png");
+            Probe other = new Probe();
+            Init(other, new[] { sMissing });
+            Assert.False(other.StartUpload());
             Assert.Contains("host error: Could not find file", m_output.ToString());
+            // One after a sent file ends the run there.
+            string sToken = LogIn(new[] { Images(1)[0], sMissing });
+            m_plugin.StartUpload();
+            WaitFor(() => 100u.Equals(Stored("base.scale")));
+            Assert.Equal("1", Album(sToken).Dictionary["count"].String);
         }
     }
 }
