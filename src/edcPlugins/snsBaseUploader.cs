@@ -22,7 +22,7 @@ namespace edcPlugins
         protected bool m_bLoggedOut = false;
         protected bool m_bCancel = false;
         // The index in m_sFiles of the file being sent.
-        protected int m_percent = 0;
+        protected int m_nFileIndex = 0;
         protected string m_sFileInUpload = string.Empty;
 
         public abstract string GetSNSName();
@@ -54,7 +54,7 @@ namespace edcPlugins
         public bool StartUpload()
         {
             m_bCancel = false;
-            m_percent = 0;
+            m_nFileIndex = 0;
             return UploadImage((string)m_sFiles.GetValue(0));
         }
 

@@ -328,8 +328,8 @@ namespace edcPlugins
                     if (value.GetType() == typeof(uint))
                     {
                         m_send.OnChange(CEDCSender.GUID_EDCPBase, "base.scale", ref value);
-                        uint fromWhere = (uint)value;
-                        if (100u == fromWhere || m_bCancel)
+                        uint percent = (uint)value;
+                        if (100u == percent || m_bCancel)
                         {
                             CancelUpload(true);
                             uploadBrowser.Refresh();
@@ -380,8 +380,8 @@ namespace edcPlugins
 
             // The boxed 100u marks the end of the run. OnFacebookPostDone treats 100 as finished
             // and calls CancelUpload(true).
-            object fromWhere = 100u;
-            uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { fromWhere });
+            object percent = 100u;
+            uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { percent });
         }
 
         protected virtual void navigateTopSignedInURL()
@@ -394,19 +394,19 @@ namespace edcPlugins
             OnFacebookDoneEvent onFacebookDoneDeleg = new OnFacebookDoneEvent(OnFacebookPostDone);
             // Advancing the index here makes each completion start the next file in m_sFiles.
             // Files are therefore sent one at a time, in array order.
-            m_percent++;
-            if (m_bCancel == false && (long)m_percent < m_sFiles.Length)
+            m_nFileIndex++;
+            if (m_bCancel == false && (long)m_nFileIndex < m_sFiles.Length)
             {
-                if (UploadImage((string)m_sFiles.GetValue(m_percent)))
+                if (UploadImage((string)m_sFiles.GetValue(m_nFileIndex)))
                 {
 
-                    // m_percent is the index of the file now being sent, so the progress is the
-                    // share of files already started. For example, with 4 files and m_percent 1
+                    // The file at m_nFileIndex is now being sent, so the progress is the share of
+                    // files already started. For example, with 4 files and m_nFileIndex 1
                     // the value is (uint)(100 / 4.0f) = 25.
-                    object fromWhere = (uint)((float)(m_percent * 100u) / m_sFiles.Length);
+                    object percent = (uint)((float)(m_nFileIndex * 100u) / m_sFiles.Length);
                     if (m_send != null)
                     {
-                        uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { fromWhere });
+                        uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { percent });
                     }
                     return true;
                 }
