@@ -144,11 +144,10 @@ namespace edcPlugins
                     int nEndId = sUrl.IndexOf('.', nEndAlbum);
                     string sIdAlbum = sUrl.Substring(nEndAlbum, nEndId - nEndAlbum);
                     FacebookAPI fb = new FacebookAPI(m_sToken);
-                    JSONObject result = (JSONObject)fb.Get("/me/albums");
+                    JSONObject result = fb.Get("/me/albums");
                     for (int i = 0; i < result.Dictionary["data"].Array.Length; i++)
                     {
                         string sIdAlbumCompare = result.Dictionary["data"].Array[i].Dictionary["id"].String;
-                        string sLinkAlbumCompare = result.Dictionary["data"].Array[i].Dictionary["link"].String;
                         // Only an album that /me/albums lists for this token is accepted. Only
                         // that match marks the user as logged in.
                         if (sIdAlbumCompare == sIdAlbum)
@@ -257,9 +256,8 @@ namespace edcPlugins
                 WebClient client = new WebClient();
                 string result = client.DownloadString("https://graph.facebook.com/me?access_token=" + m_sToken);
                 JSONObject json = JSONObject.CreateFromString(result);
-                bool hasError = json.Dictionary.ContainsKey("error");
                 // Any reply with an "error" key, and any exception, counts as an invalid token.
-                return !(hasError);
+                return !json.Dictionary.ContainsKey("error");
             }
             catch (FacebookAPIException ex)
             {
@@ -296,16 +294,16 @@ namespace edcPlugins
                     Dictionary<string, string> parameters = new Dictionary<string, string>();
                     parameters.Add("name", facebookAlbumDefaultName);
                     parameters.Add("message", facebookDefaultMessage);
-                    JSONObject res = (JSONObject)api.Post("/me/albums", parameters);
-                    m_sID = res.Dictionary["id"].String.ToString();
-                    sLink = res.Dictionary["link"].String.ToString();
+                    JSONObject res = api.Post("/me/albums", parameters);
+                    m_sID = res.Dictionary["id"].String;
+                    sLink = res.Dictionary["link"].String;
                 }
                 else
                 {
                     // m_sID is the owner id taken from the first album's "from" field, not an
                     // album id.
-                    m_sID = result.Dictionary["data"].Array[0].Dictionary["from"].Dictionary["id"].String.ToString();
-                    sLink = result.Dictionary["data"].Array[0].Dictionary["link"].String.ToString();
+                    m_sID = result.Dictionary["data"].Array[0].Dictionary["from"].Dictionary["id"].String;
+                    sLink = result.Dictionary["data"].Array[0].Dictionary["link"].String;
                 }
                 NavigateTo(sLink);
             }
@@ -361,7 +359,7 @@ namespace edcPlugins
             {
                 if (e.Error != null)
                 {
-                    m_errorHandler.ReportError(this, e.Error.Message.ToString());
+                    m_errorHandler.ReportError(this, e.Error.Message);
 
                     // A boxed bool is not a uint, so OnFacebookPostDone takes its other branch and
                     // calls CancelUpload(false).
@@ -380,8 +378,7 @@ namespace edcPlugins
 
             // The boxed 100u marks the end of the run. OnFacebookPostDone treats 100 as finished
             // and calls CancelUpload(true).
-            object percent = 100u;
-            uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { percent });
+            uploadBrowser.BeginInvoke(onFacebookDoneDeleg, new object[] { 100u });
         }
 
         protected virtual void navigateTopSignedInURL()
@@ -395,7 +392,7 @@ namespace edcPlugins
             // Advancing the index here makes each completion start the next file in m_sFiles.
             // Files are therefore sent one at a time, in array order.
             m_nFileIndex++;
-            if (m_bCancel == false && (long)m_nFileIndex < m_sFiles.Length)
+            if (m_bCancel == false && m_nFileIndex < m_sFiles.Length)
             {
                 if (UploadImage((string)m_sFiles.GetValue(m_nFileIndex)))
                 {
